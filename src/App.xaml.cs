@@ -1,0 +1,11 @@
+namespace MTGALauncher
+{
+    using System.Windows;
+
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
