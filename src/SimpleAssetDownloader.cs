@@ -284,7 +284,7 @@ namespace MTGALauncher
                 ClientMessageLogger.SendMessage(ClientMessageLogger.LogLevel.ERROR, ClientMessageLogger.MessageType.OnManifestDlFailed, messagelog);
                 // The name is removed on failure too, so the wait loop in BeginSimpleDownload is
                 // not held up by a failed manifest.
-                if (ManifestsToDownload.Contains(response.DownloadedFile.Name)) ManifestsToDownload.Remove(response.DownloadedFile.Name);
+                if (ManifestsToDownload.Contains(Path.GetFileName(response.Uri.LocalPath))) ManifestsToDownload.Remove(Path.GetFileName(response.Uri.LocalPath));
                 this.OnComplete(response.Error);
 				return;
 			}
@@ -621,6 +621,7 @@ namespace MTGALauncher
 
 			// TotalLength is reset and then summed from unpacked lengths for this batch only.
 			AssetDownloadManager.TotalLength = 0;
+			FileDownloader.Instance.OnDownloadStarted += OnBundleDownloadStart;
 			foreach (AssetFileInfo assetFileInfo in assetsToDownloadByName.Values)
 			{
 				FileInfo downloadedFile = new FileInfo(string.Format("{0}{1}{2}{1}{3}", this.downloadDirectory.FullName, Path.DirectorySeparatorChar, assetFileInfo.AssetType, assetFileInfo.Name));

@@ -1,0 +1,4 @@
+using Xunit;
+
+// AssetDownloadManager, FileDownloader.Instance and mtgaGlobal hold static state.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
