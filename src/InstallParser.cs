@@ -114,9 +114,9 @@ namespace MTGALauncher{
 						
 						lines.Add(sr.ReadLine());
 						// lineCount is the number of lines seen in the previous pass. Since the
-						// file is reread from the start each pass, lines before the last seen one
-						// are skipped, but the last seen line is processed again.
-						if(lines.Count >= lineCount)
+						// file is reread from the start each pass, only the lines after those are
+						// processed.
+						if(lines.Count > lineCount)
 						{
 							//We've got something
 							string currentLine = lines.Last ();						

@@ -327,7 +327,7 @@ namespace MTGALauncher
 
 		public void UpdateStatusText(string newText)
 		{
-			if (ProgressBar.Visibility == Visibility.Hidden) ShowProgressBar();
+			ShowProgressBar();
 			mtgaGlobal.Output("Status:" + newText);
 			StatusText.Dispatcher.BeginInvoke(new Action(() => { StatusText.Text = newText; }), new object[0]);
 		}
@@ -344,7 +344,7 @@ namespace MTGALauncher
 
 		public void UpdateProgressBar(float progress)
 		{
-			if (ProgressBar.Visibility == Visibility.Hidden) ShowProgressBar();
+			ShowProgressBar();
 			ProgressBar.Dispatcher.BeginInvoke(new Action(() => { ProgressBar.Value = ProgressBar.Maximum * progress; }), new object[0]);
 		}
 

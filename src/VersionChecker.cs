@@ -112,6 +112,7 @@ namespace MTGALauncher
             else
             {
                 launcherVersion = getLauncherVersionFromEXE();
+                mtgaGlobal.launcherVersion = launcherVersion;
             }
             // get remote file;
             if (launcherChkURL == "")
