@@ -29,7 +29,7 @@ namespace MTGALauncher{
 			string v = Version;
 
 			if (v.Contains ("Editor (")) {
-				v = v.Replace ("Editor (", "Dev Build (");
+				v = v.Replace ("Editor (", "Dev_Build_");
 			}
 
 			v = v.Replace(".","_");
