@@ -306,9 +306,8 @@ namespace MTGALauncher {
 
 					string language = CultureInfo.CurrentCulture.EnglishName;
 					// Takes the text inside the outer parentheses, e.g. "English (United States)"
-					// gives "United States". A culture name with no parentheses throws, and the
-					// outer catch drops the whole send.
-					string countryName = language.Substring (language.IndexOf('(') + 1, language.LastIndexOf(')') - language.IndexOf('(') - 1);
+					// gives "United States". A neutral culture such as "English" gives no country.
+					string countryName = language.IndexOf('(') < 0 ? "" : language.Substring (language.IndexOf('(') + 1, language.LastIndexOf(')') - language.IndexOf('(') - 1);
 
 					string versionPatch = mtgaGlobal.clientVersion.ToString ();
 					string launcherPatch = mtgaGlobal.launcherVersion.ToString ();

@@ -157,6 +157,8 @@ namespace MTGALauncher{
 												}
 
 												mtgaGlobal.ui.UpdateProgressBar(progress * stepsPerc);
+												// A repeated action name moves only to its next position.
+												break;
 											}
 										}
 									}
@@ -191,6 +193,7 @@ namespace MTGALauncher{
 							}
 						}
 					}
+					sr.Dispose();
 					lineCount = lines.Count;
 				}catch(Exception e)
 				{

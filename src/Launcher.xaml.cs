@@ -39,7 +39,7 @@ namespace MTGALauncher
 
 				if (WindowState == WindowState.Minimized)
 				{
-					WindowState = WindowState.Minimized;
+					WindowState = WindowState.Normal;
 				}
 
 				Activate();
@@ -173,7 +173,7 @@ namespace MTGALauncher
 				}
 				else
 				{
-					if (UpdateDLAttempts > MaxUpdateDLAttempts)
+					if (UpdateDLAttempts >= MaxUpdateDLAttempts)
 					{
 						Exception e = new Exception(); //We want to know about update download failures.
 														//Hit our max attempts, throw an error. 
@@ -268,7 +268,7 @@ namespace MTGALauncher
 					InstallParser parser = null;
 
 					mtgaGlobal.Output("Starting Creation of Log Parser");
-					while (parser == null)
+					while (parser == null && !proc.HasExited)
 					{
 						mtgaGlobal.Output("Checking To see if Install log exists");
 						FileInfo lf = new FileInfo(logfile);
@@ -301,9 +301,11 @@ namespace MTGALauncher
 						Exception e = new Exception();
 						mtgaGlobal.InvokeFatalError(e);
 					}
+					proc.Dispose();
 
 					if (parser != null)
 					{
+						parser.Kill();
 						parser = null;
 					}
 				}

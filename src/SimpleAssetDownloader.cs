@@ -91,13 +91,14 @@ namespace MTGALauncher
 				return;
 			}
 
+			primaryManifest = null;
+
 			for (int i = 0; i < endpointHashes.Length; i++)
 			{
 				String endpointHash = endpointHashes[i];
 				string manifestFileName = string.Format("Manifest_{0}.mtga", endpointHash);
 				ManifestsToDownload.Add(manifestFileName);
 				// After the loop this field holds the path of the last manifest processed.
-				// HandleBundleDownloadDiskSpaceError reuses that path.
 				this.downloadedAssetsManifestPath = string.Format("{0}{1}{2}", this.downloadDirectory.FullName, Path.DirectorySeparatorChar, manifestFileName);
 				FileInfo downloadedManifestFileInfo = new FileInfo(this.downloadedAssetsManifestPath);
 
@@ -164,6 +165,14 @@ namespace MTGALauncher
 				mtgaGlobal.Output("Timed out Waiting for manifests!");
 			}
 
+			// A primary manifest that failed has already raised Completed from its callback;
+			// one still pending has timed out.
+			if (primaryManifest == null)
+			{
+				if (ManifestsToDownload.Contains(primaryManifestFI.Name))
+					this.OnComplete(new AssetError(null, "Timed out waiting for the primary manifest", null));
+				return;
+			}
 
 			mtgaGlobal.Output("Starting Download of Primary Manifest: " + primaryManifestFI.FullName);
 			this.CheckFilesAndStartDownloads(primaryManifest, primaryManifestFI);
@@ -242,8 +251,8 @@ namespace MTGALauncher
 			}
 
 			// Each line of the response is one manifest hash, in priority order. All three
-			// line-ending styles are accepted.
-			string[] hashes = netReq.responseText.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+			// line-ending styles are accepted, and trailing line breaks are dropped.
+			string[] hashes = netReq.responseText.TrimEnd(new char[2] { '\r', '\n' }).Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
 			for(int i = 0; i < hashes.Length; i++)
 				mtgaGlobal.Output(string.Format("Found Manifest Hash {0} : {1}", i, hashes[i]) );
 
@@ -276,6 +285,8 @@ namespace MTGALauncher
 		{
 			FileDownloader.Instance.OnDownloadStarted -= OnManifestDownloadStart;
             EndTimer?.Invoke("DownloadManifest");
+			if (response.Cancelled)
+				return;
             if (response.Error != null)
 			{
 				JObject messagelog = new JObject();
@@ -285,7 +296,10 @@ namespace MTGALauncher
                 // The name is removed on failure too, so the wait loop in BeginSimpleDownload is
                 // not held up by a failed manifest.
                 if (ManifestsToDownload.Contains(Path.GetFileName(response.Uri.LocalPath))) ManifestsToDownload.Remove(Path.GetFileName(response.Uri.LocalPath));
-                this.OnComplete(response.Error);
+                // Only the primary manifest is needed to go on; BeginSimpleDownload carries on
+                // without a failed secondary one.
+                if (Path.GetFileName(response.Uri.LocalPath) == primaryManifestFI.Name)
+                    this.OnComplete(response.Error);
 				return;
 			}
 
@@ -305,7 +319,7 @@ namespace MTGALauncher
 			{
 				// The Contains check keeps the same manifest instance from being listed twice in
 				// the shared static list.
-				if(!secondaryManifests.Contains(downloadedFilesManifest))
+				if(downloadedFilesManifest != null && !secondaryManifests.Contains(downloadedFilesManifest))
 					secondaryManifests.Add(downloadedFilesManifest);
 			}
 
@@ -319,6 +333,7 @@ namespace MTGALauncher
 					messagelog.Add("FileName", Path.GetFileName(response.Uri.LocalPath));
 					messagelog.Add("Error", error);
                     ClientMessageLogger.SendMessage(ClientMessageLogger.LogLevel.ERROR, ClientMessageLogger.MessageType.OnManifestDlFailed, messagelog);
+					ManifestsToDownload.Remove(response.DownloadedFile.Name);
 					this.OnComplete(new AssetError(null, error, null));
 					return;
 				}
@@ -343,7 +358,8 @@ namespace MTGALauncher
 
 			if (this.downloadedFilesManifest == null)
 			{
-				this.OnComplete(new AssetError(null, String.Format("Unable to parse manifest found at {0}", manifestFile.FullName), null));
+				if (isPrimary)
+					this.OnComplete(new AssetError(null, String.Format("Unable to parse manifest found at {0}", manifestFile.FullName), null));
 			}
 			else if(isPrimary) // this is a primary file.
 			{
@@ -748,14 +764,14 @@ namespace MTGALauncher
 			}
 		}
 
-		private void HandleBundleDownloadDiskSpaceError(AssetError error)
+		private async void HandleBundleDownloadDiskSpaceError(AssetError error)
 		{
-			FileInfo existingFilesManifestFileInfo = new FileInfo(this.downloadedAssetsManifestPath);
+			FileInfo existingFilesManifestFileInfo = new FileInfo(this.primaryManifestFI.FullName);
 
 			StringBuilder logBuilder = new StringBuilder();
-			this.DeleteOldDownloads(downloadedFilesManifest, this.existingFilesManifest, existingFilesManifestFileInfo, logBuilder);
+			await this.DeleteOldDownloads(primaryManifest, this.existingFilesManifest, existingFilesManifestFileInfo, logBuilder);
 
-			Dictionary<string, AssetFileInfo> filesToDownloadByName = this.DetermineAssetsToDownload(downloadedFilesManifest, this.existingFilesManifest, logBuilder);
+			Dictionary<string, AssetFileInfo> filesToDownloadByName = this.DetermineAssetsToDownload(primaryManifest, this.existingFilesManifest, logBuilder);
 
 			// The error's context is replaced with the bytes still needed after re-checking what
 			// survived on disk.

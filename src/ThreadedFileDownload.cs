@@ -100,8 +100,8 @@ namespace MTGALauncher
 			// ensure temp file is correct lenthe
 			tempFile = GetTempFileInfo (downloadRequest.DownloadTargetFile);
 			// Catches truncated transfers. If the server sends no Content-Length, ContentLength is
-			// -1 and this check always throws.
-			if (tempFile.Length != webResponse.ContentLength) {
+			// -1 and there is nothing to check against.
+			if (webResponse.ContentLength >= 0 && tempFile.Length != webResponse.ContentLength) {
 
 				string fileDownloaded = webResponse.ResponseUri.Segments[webResponse.ResponseUri.Segments.Length - 1];
 				string errorMe = string.Format ("Invalid file length {0} {1}/{2} downloaded to {3}", fileDownloaded, tempFile.Length, webResponse.ContentLength, tempFile.FullName);
@@ -190,9 +190,9 @@ namespace MTGALauncher
 				}
 				IsComplete = true;
 			} else {
-				// Unlike the other branches, OnComplete is not null-checked here, so a request
-				// without a callback throws on success.
-				request.OnComplete (args.Result as FileDownloadResponse);
+				if (request.OnComplete != null) {
+					request.OnComplete (args.Result as FileDownloadResponse);
+				}
 				IsComplete = true;
 			}
 		}

@@ -64,7 +64,15 @@ namespace MTGALauncher
             mtgaGlobal.needNewLauncher = false;
 
             // do we need to update the launcher?
-            CheckLauncherUpdate();
+            try
+            {
+                CheckLauncherUpdate();
+            }
+            catch (Exception e)
+            {
+                mtgaGlobal.InvokeFatalError(e);
+                return;
+            }
             if (!mtgaGlobal.needNewLauncher)
             {
                 CheckUpdate();

@@ -197,6 +197,7 @@ namespace MTGALauncher
                     // Shortcut cleanup runs here and again before asset download. Either run may
                     // relaunch as admin and close this instance.
                     SpecialMTGALiveStartMenuDelete();
+                    if (closeConfirmed) return;
                     BIManager.AddBIEvent("verChk");
                     ui.StartCheckingVersion();
                 }
@@ -213,6 +214,7 @@ namespace MTGALauncher
                 else if (steps[currStep] == LauncherStep.DownloadingAssets)
                 {
                     SpecialMTGALiveStartMenuDelete();
+                    if (closeConfirmed) return;
                     BIManager.AddBIEvent("dwnBun");
                     ui.StartDownloadingAssets();
                 }
@@ -313,8 +315,7 @@ namespace MTGALauncher
 
         /// <summary>
         /// Makes at most 10 attempts 100 ms apart, about one second in all. If the log still exists
-        /// after that, Output appends to it. An exception from File.Delete ends the loop and is
-        /// swallowed by Output.
+        /// after that, Output appends to it. A delete that throws is tried again on the next pass.
         /// </summary>
         private static void InitLog()
         {
@@ -326,7 +327,14 @@ namespace MTGALauncher
 
             while (new FileInfo(logPath).Exists && currTries < maxTries)
             {
-                File.Delete(logPath);
+                try
+                {
+                    File.Delete(logPath);
+                }
+                catch
+                {
+                    //still held by the previous process
+                }
                 currTries++;
                 System.Threading.Thread.Sleep(100);
             }
@@ -518,6 +526,7 @@ namespace MTGALauncher
                         else
                         {
                             RelaunchAsAdmin();
+                            return;
                         }
                     }
                 }
