@@ -372,16 +372,16 @@ namespace MTGALauncher {
 		{
 			setBIType ();
 
-			string currençtTime = mtgaGlobal.GetUTCTime();
+			string currentTime = mtgaGlobal.GetUTCTime();
 
-			JObject LagunchMTGA = new JObject();
+			JObject launchMTGA = new JObject();
 
-			LagunchMTGA.Add("LauVer", mtgaGlobal.launcherVersion.ToString());
-			LagunchMTGA.Add("Ver", mtgaGlobal.clientVersion.ToString());
-			LagunchMTGA.Add("sessID", SessionID);
-			LagunchMTGA.Add("LaunchMTGA", currençtTime);
+			launchMTGA.Add("LauVer", mtgaGlobal.launcherVersion.ToString());
+			launchMTGA.Add("Ver", mtgaGlobal.clientVersion.ToString());
+			launchMTGA.Add("sessID", SessionID);
+			launchMTGA.Add("LaunchMTGA", currentTime);
 
-			ClientMessageLogger.SendMessage(ClientMessageLogger.LogLevel.Info, ClientMessageLogger.BItype, LagunchMTGA);
+			ClientMessageLogger.SendMessage(ClientMessageLogger.LogLevel.Info, ClientMessageLogger.BItype, launchMTGA);
 		}
 
 		public static void SendStagedMessages()

@@ -402,7 +402,7 @@ namespace MTGALauncher
 			}
 		}
 
-		public void ShowErroStack()
+		public void ShowErrorStack()
 		{
 			CloseButton.Content = MTGALoc.GetString("ExitButton");
 			ErrorStack.Visibility = Visibility.Visible;

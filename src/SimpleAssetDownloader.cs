@@ -82,7 +82,7 @@ namespace MTGALauncher
 			mtgaGlobal.ui.UpdateProgressText(MTGALoc.GetString("ProgressGetAssetManifest"));
 
             StartTimer?.Invoke("EndpointHash");
-            string[] endpointHashes = await this.GetEnpointHashes();
+            string[] endpointHashes = await this.GetEndpointHashes();
             EndTimer?.Invoke("EndpointHash");
 
             if (endpointHashes.Length == 0)
@@ -187,7 +187,7 @@ namespace MTGALauncher
 			return request;
 		}
 
-		private async Task<string[]> GetEnpointHashes()
+		private async Task<string[]> GetEndpointHashes()
 		{
 			string endpointHashPath = string.Format("{0}/{1}.mtga", this.cdnUrl, this.endpointName);
 			string endpointFilename = Path.GetFileName(endpointHashPath);
@@ -338,9 +338,9 @@ namespace MTGALauncher
 					return;
 				}
 
-				JObject messagelogn = new JObject();
-				messagelogn.Add("FileName", Path.GetFileName(response.Uri.LocalPath));
-                ClientMessageLogger.SendMessage(ClientMessageLogger.LogLevel.INFO, ClientMessageLogger.MessageType.OnManifestDlSuccess, messagelogn);
+				JObject successMessagelog = new JObject();
+				successMessagelog.Add("FileName", Path.GetFileName(response.Uri.LocalPath));
+                ClientMessageLogger.SendMessage(ClientMessageLogger.LogLevel.INFO, ClientMessageLogger.MessageType.OnManifestDlSuccess, successMessagelog);
                 primaryManifestFI = response.DownloadedFile;
 			}
 
@@ -392,9 +392,9 @@ namespace MTGALauncher
             
             StringBuilder logBuilder = new StringBuilder();
 			logBuilder.AppendFormat("using manifest {0}", neededFilesManifestFileInfo.Name);
-            JObject messagelogs = new JObject();
-            messagelogs.Add("Mode", "Normal");
-            ClientMessageLogger.SendMessage(ClientMessageLogger.LogLevel.INFO, ClientMessageLogger.MessageType.AssetDlNormal, messagelogs);
+            JObject modeMessagelog = new JObject();
+            modeMessagelog.Add("Mode", "Normal");
+            ClientMessageLogger.SendMessage(ClientMessageLogger.LogLevel.INFO, ClientMessageLogger.MessageType.AssetDlNormal, modeMessagelog);
             this.StartTimer?.Invoke("SimpleAssetDownloader_DeleteOldOrModifiedFiles");
             // This must finish before DetermineAssetsToDownload. It prunes the existing-files
             // manifest of missing, resized or mismatched entries, so those get downloaded again.
@@ -405,10 +405,10 @@ namespace MTGALauncher
 			this.assetsToDownloadByName = this.DetermineAssetsToDownload(neededFilesManifest, this.existingFilesManifest, logBuilder);
             this.EndTimer?.Invoke("SimpleAssetDownloader_DetermineAssetsToDownload");
 
-            JObject messagelo = new JObject();
-            messagelo.Add("Mode", "Normal");
-            messagelo.Add("DownloadsNeeded", this.assetsToDownloadByName.Count.ToString());
-            ClientMessageLogger.SendMessage(ClientMessageLogger.LogLevel.INFO, ClientMessageLogger.MessageType.AssetDlCheckFiles, messagelo);
+            JObject checkFilesMessagelog = new JObject();
+            checkFilesMessagelog.Add("Mode", "Normal");
+            checkFilesMessagelog.Add("DownloadsNeeded", this.assetsToDownloadByName.Count.ToString());
+            ClientMessageLogger.SendMessage(ClientMessageLogger.LogLevel.INFO, ClientMessageLogger.MessageType.AssetDlCheckFiles, checkFilesMessagelog);
 
             this.OutputDownloadLog(logBuilder);
 

@@ -104,12 +104,12 @@ namespace MTGALauncher
 			if (webResponse.ContentLength >= 0 && tempFile.Length != webResponse.ContentLength) {
 
 				string fileDownloaded = webResponse.ResponseUri.Segments[webResponse.ResponseUri.Segments.Length - 1];
-				string errorMe = string.Format ("Invalid file length {0} {1}/{2} downloaded to {3}", fileDownloaded, tempFile.Length, webResponse.ContentLength, tempFile.FullName);
-				mtgaGlobal.Output (errorMe);
+				string errorMessage = string.Format ("Invalid file length {0} {1}/{2} downloaded to {3}", fileDownloaded, tempFile.Length, webResponse.ContentLength, tempFile.FullName);
+				mtgaGlobal.Output (errorMessage);
 
 				// Thrown exceptions surface as args.Error in the completion handler and become an
 				// AssetError there.
-				throw new InvalidDataException (errorMe);
+				throw new InvalidDataException (errorMessage);
 			}
 
 			string downloadMD5 = "";

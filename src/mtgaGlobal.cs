@@ -253,7 +253,7 @@ namespace MTGALauncher
                     ui.CustomServiceLinkText.Text= MTGALoc.GetString("CustomServiceURL");
                     ui.Width = 460;
                     ui.Height = 400;
-                    ui.ShowErroStack();
+                    ui.ShowErrorStack();
                 }
             }
             else
@@ -274,7 +274,7 @@ namespace MTGALauncher
                         ui.CustomServiceLinkText.Text = MTGALoc.GetString("CustomServiceURL");
                         ui.Width = 460;
                         ui.Height = FEHeight;
-                        ui.ShowErroStack();
+                        ui.ShowErrorStack();
                     }
                 }
                 // Sent for generic errors only. The MSIEXEC branch sends no event.
