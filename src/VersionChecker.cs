@@ -422,7 +422,7 @@ namespace MTGALauncher
             }
         }
 
-        private static VersionFile GetRemoteVersionFile(string updatesUrl = "https://mtgarena.downloads.example/Live/Windows32/version")
+        private static VersionFile GetRemoteVersionFile(string updatesUrl = FallBackUpdatesURL)
         {
             var attempt = 0;
 
@@ -451,7 +451,7 @@ namespace MTGALauncher
             return null;
         }
 
-        private static LauncherVersionFile GetRemoteLauncherVersionFile(string updatesUrl = "https://mtgarena.downloads.example/Live/Windows32/launcherVersion")
+        private static LauncherVersionFile GetRemoteLauncherVersionFile(string updatesUrl = FallBackLauncherURL)
         {
             var attempt = 0;
 

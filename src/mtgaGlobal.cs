@@ -251,8 +251,8 @@ namespace MTGALauncher
                     ui.SupportText1.Text = MTGALoc.GetString("MSIEXECErrorMessage");
                     ui.CustomServiceLink.NavigateUri = new Uri(MTGALoc.GetString("CustomServiceURL"));
                     ui.CustomServiceLinkText.Text= MTGALoc.GetString("CustomServiceURL");
-                    ui.Width = 460;
-                    ui.Height = 400;
+                    ui.Width = MSIErrorWidth;
+                    ui.Height = MSIErrorHeight;
                     ui.ShowErrorStack();
                 }
             }
@@ -272,7 +272,7 @@ namespace MTGALauncher
                         ui.SupportText1.Text = MTGALoc.GetString("FatalErrorMessage");
                         ui.CustomServiceLink.NavigateUri = new Uri(MTGALoc.GetString("CustomServiceURL"));
                         ui.CustomServiceLinkText.Text = MTGALoc.GetString("CustomServiceURL");
-                        ui.Width = 460;
+                        ui.Width = FEWidth;
                         ui.Height = FEHeight;
                         ui.ShowErrorStack();
                     }
