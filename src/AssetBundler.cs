@@ -24,10 +24,6 @@ namespace MTGALauncher
 
         private static Thread mainThread = null;
 
-        public AssetBundler()
-        {
-        }
-
         public static void StartMainLoop()
         {
             if (!mainLoopRunning)
@@ -309,7 +305,7 @@ namespace MTGALauncher
 
                 char[] arr = serverVersion.ToCharArray();
 
-                arr = Array.FindAll<char>(arr, (c => (char.IsLetterOrDigit(c) || c == '_')));
+                arr = Array.FindAll(arr, (c => (char.IsLetterOrDigit(c) || c == '_')));
                 return new string(arr);
             }
 

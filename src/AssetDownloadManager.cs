@@ -216,7 +216,7 @@ namespace MTGALauncher
             String returnStr = "";
             if (secondsETA > 3600)
             {
-                returnStr = "" + (int)((double)secondsETA / (double)3600);
+                returnStr = "" + secondsETA / 3600;
                 if (secondsETA / 3600 > 1)
                     returnStr += " hours";
                 else
@@ -226,7 +226,7 @@ namespace MTGALauncher
 
                 if (secondsLeft > 60)
                 {
-                    returnStr += " " + (int)((double)secondsLeft / (double)60);
+                    returnStr += " " + secondsLeft / 60;
                     if (secondsLeft / 60 > 1)
                         returnStr += " mins";
                     else
@@ -242,7 +242,7 @@ namespace MTGALauncher
             }
             else if (secondsETA > 60)
             {
-                returnStr += " " + (int)((double)secondsETA / (double)60);
+                returnStr += " " + secondsETA / 60;
                 if (secondsETA / 60 > 1)
                     returnStr += " mins";
                 else

@@ -8,10 +8,6 @@ namespace MTGALauncher
     public class AssetUtil
 	{
 
-        public AssetUtil()
-        {
-        }
-
         static DirectoryInfo downloadDirectoryInfo = null;
 
         public static string GetAssetDownloadPath()

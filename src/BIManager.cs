@@ -109,8 +109,8 @@ namespace MTGALauncher {
 					ramCounter = new PerformanceCounter ("Memory", "Available MBytes");
 					// The first NextValue of a rate counter always returns 0, so this primes it
 					// and later samples have meaningful values.
-					float checkit = cpuCounter.NextValue ();
-					float ramit = ramCounter.NextValue ();
+					cpuCounter.NextValue ();
+					ramCounter.NextValue ();
 
 					totalCPU = 0f;
 					totalRAM = 0f;

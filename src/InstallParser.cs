@@ -146,7 +146,7 @@ namespace MTGALauncher{
 												currentStep = newStep;
 												//All the file writin is done at the end and confuses the average calculation
 												//We'll be at 90% when we get to that step and can calculate progress from there using File Count
-												float progress = (float)currentStep / (float)steps.Length;
+												float progress = (float)currentStep / steps.Length;
 												for(int p = 0; p < statusPercentage.Count; p++)
 												{
 													if(progress < statusPercentage[p].Perc)
@@ -183,7 +183,7 @@ namespace MTGALauncher{
 
 									// mtgaGlobal.FileCount must be above zero; zero gives an
 									// infinite or NaN progress value.
-									float progress = (float)FileCopied / (float)mtgaGlobal.FileCount;
+									float progress = (float)FileCopied / mtgaGlobal.FileCount;
 
 									// Maps file progress into the part of the bar after the step
 									// share. Example: stepsPerc 0.5 with half the files copied

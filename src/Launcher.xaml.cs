@@ -162,7 +162,6 @@ namespace MTGALauncher
 				mtgaGlobal.Output("Hit Error while downloading: " + downloadResponse.Error.Message);
 				UpdateDLFails++;
 			}
-			else if (!downloadResponse.Cancelled) { }
 
 			if (filesDownloaded == UpdatesToInstall.Count)
 			{
@@ -331,23 +330,23 @@ namespace MTGALauncher
 		{
 			ShowProgressBar();
 			mtgaGlobal.Output("Status:" + newText);
-			StatusText.Dispatcher.BeginInvoke(new Action(() => { StatusText.Text = newText; }), new object[0]);
+			StatusText.Dispatcher.BeginInvoke(new Action(() => { StatusText.Text = newText; }));
 		}
 
 		public void UpdateProgressText(string newText)
 		{
-			ProgressText.Dispatcher.BeginInvoke(new Action(() => { ProgressText.Text = newText; }), new object[0]);
+			ProgressText.Dispatcher.BeginInvoke(new Action(() => { ProgressText.Text = newText; }));
 		}
 
 		public void ShowProgressBar()
 		{
-			ProgressBar.Dispatcher.BeginInvoke(new Action(() => { ProgressBar.Visibility = Visibility.Visible; }), new object[0]);
+			ProgressBar.Dispatcher.BeginInvoke(new Action(() => { ProgressBar.Visibility = Visibility.Visible; }));
 		}
 
 		public void UpdateProgressBar(float progress)
 		{
 			ShowProgressBar();
-			ProgressBar.Dispatcher.BeginInvoke(new Action(() => { ProgressBar.Value = ProgressBar.Maximum * progress; }), new object[0]);
+			ProgressBar.Dispatcher.BeginInvoke(new Action(() => { ProgressBar.Value = ProgressBar.Maximum * progress; }));
 		}
 
 		void Window_MouseDown(object sender, MouseButtonEventArgs e)

@@ -252,11 +252,11 @@ namespace MTGALauncher
 
 			// Each line of the response is one manifest hash, in priority order. All three
 			// line-ending styles are accepted, and trailing line breaks are dropped.
-			string[] hashes = netReq.responseText.TrimEnd(new char[2] { '\r', '\n' }).Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+			string[] hashes = netReq.responseText.TrimEnd('\r', '\n').Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
 			for(int i = 0; i < hashes.Length; i++)
 				mtgaGlobal.Output(string.Format("Found Manifest Hash {0} : {1}", i, hashes[i]) );
 
-			String endpointHash = hashes.Length > 0 ? hashes[0] : netReq.responseText.TrimEnd(new char[2] { '\r', '\n' });
+			String endpointHash = hashes.Length > 0 ? hashes[0] : netReq.responseText.TrimEnd('\r', '\n');
 
 			mtgaGlobal.Output("EndpointHash is " + endpointHash);
 			// An empty first hash is only logged here. The hashes are still returned to the

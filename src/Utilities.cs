@@ -9,11 +9,9 @@ namespace MTGALauncher{
 		public static void SafeInvoke<T1, T2>(this Action<T1, T2> action, T1 p1, T2 p2) { if(action != null) action(p1, p2); }
 
 		public static string GetLogPath(){
-			string _output = null;
-
 			// The folder is created on every call; CreateDirectory does nothing if it already
 			// exists.
-			_output = string.Format ("{0}/Logs/",AssetDownloadManager.dataPath);
+			string _output = string.Format ("{0}/Logs/",AssetDownloadManager.dataPath);
 
 			Directory.CreateDirectory (_output);
 

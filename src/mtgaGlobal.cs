@@ -301,11 +301,7 @@ namespace MTGALauncher
         /// </summary>
         public static string GetUTCTime()
         {
-            DateTime theTime = DateTime.Now;
-            theTime = theTime.ToUniversalTime();
-            string utcTimeArray;
-            utcTimeArray = theTime.ToString("o");
-            return utcTimeArray;
+            return DateTime.Now.ToUniversalTime().ToString("o");
         }
 
         const int FEWidth = 460;
