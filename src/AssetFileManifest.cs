@@ -16,7 +16,7 @@ namespace MTGALauncher
 
 
         [JsonProperty(Order = 1)]
-        public int FormatVersion = 5;
+        public int FormatVersion = formatVersion;
         [JsonProperty(Order = 2)]
         public List<AssetFileInfo> Assets;
 

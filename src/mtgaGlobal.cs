@@ -446,10 +446,10 @@ namespace MTGALauncher
                 {
                     if (registKey != null)
                     {
-                        var ogString = registKey.GetValue("Path");
-                        if (ogString != null)
+                        var pathValue = registKey.GetValue("Path");
+                        if (pathValue != null)
                         {
-                            appDir = ogString as string;
+                            appDir = pathValue as string;
                             Output("AppDir Was in Registry:"+appDir);
                         }
                     }
