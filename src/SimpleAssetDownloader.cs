@@ -23,7 +23,6 @@ namespace MTGALauncher
 		private AssetFileManifest downloadedFilesManifest;
 		private AssetFileManifest existingFilesManifest;
 		private Dictionary<string, AssetFileInfo> assetsToDownloadByName;
-		private string downloadedAssetsManifestPath;
 		private string existingAssetsManifestPath;
 		private DirectoryInfo downloadDirectory;
 		private bool downloadsCanceled = false;
@@ -98,9 +97,8 @@ namespace MTGALauncher
 				String endpointHash = endpointHashes[i];
 				string manifestFileName = string.Format("Manifest_{0}.mtga", endpointHash);
 				ManifestsToDownload.Add(manifestFileName);
-				// After the loop this field holds the path of the last manifest processed.
-				this.downloadedAssetsManifestPath = string.Format("{0}{1}{2}", this.downloadDirectory.FullName, Path.DirectorySeparatorChar, manifestFileName);
-				FileInfo downloadedManifestFileInfo = new FileInfo(this.downloadedAssetsManifestPath);
+				string downloadedAssetsManifestPath = string.Format("{0}{1}{2}", this.downloadDirectory.FullName, Path.DirectorySeparatorChar, manifestFileName);
+				FileInfo downloadedManifestFileInfo = new FileInfo(downloadedAssetsManifestPath);
 
 				//first manifest we process is our primary one.
 				bool isPrimary = false;
@@ -289,16 +287,17 @@ namespace MTGALauncher
 				return;
             if (response.Error != null)
 			{
+				string failedManifestName = Path.GetFileName(response.Uri.LocalPath);
 				JObject messagelog = new JObject();
-				messagelog.Add("FileName", Path.GetFileName(response.Uri.LocalPath));
+				messagelog.Add("FileName", failedManifestName);
 				messagelog.Add("Error", response.Error.Message);
                 ClientMessageLogger.SendMessage(ClientMessageLogger.LogLevel.ERROR, ClientMessageLogger.MessageType.OnManifestDlFailed, messagelog);
                 // The name is removed on failure too, so the wait loop in BeginSimpleDownload is
                 // not held up by a failed manifest.
-                if (ManifestsToDownload.Contains(Path.GetFileName(response.Uri.LocalPath))) ManifestsToDownload.Remove(Path.GetFileName(response.Uri.LocalPath));
+                if (ManifestsToDownload.Contains(failedManifestName)) ManifestsToDownload.Remove(failedManifestName);
                 // Only the primary manifest is needed to go on; BeginSimpleDownload carries on
                 // without a failed secondary one.
-                if (Path.GetFileName(response.Uri.LocalPath) == primaryManifestFI.Name)
+                if (failedManifestName == primaryManifestFI.Name)
                     this.OnComplete(response.Error);
 				return;
 			}
@@ -766,10 +765,8 @@ namespace MTGALauncher
 
 		private async void HandleBundleDownloadDiskSpaceError(AssetError error)
 		{
-			FileInfo existingFilesManifestFileInfo = new FileInfo(this.primaryManifestFI.FullName);
-
 			StringBuilder logBuilder = new StringBuilder();
-			await this.DeleteOldDownloads(primaryManifest, this.existingFilesManifest, existingFilesManifestFileInfo, logBuilder);
+			await this.DeleteOldDownloads(primaryManifest, this.existingFilesManifest, this.primaryManifestFI, logBuilder);
 
 			Dictionary<string, AssetFileInfo> filesToDownloadByName = this.DetermineAssetsToDownload(primaryManifest, this.existingFilesManifest, logBuilder);
 
